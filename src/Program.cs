@@ -9,6 +9,24 @@ using System.Web.Script.Serialization;
 
 namespace RustColor
 {
+internal static class Program
+{
+    static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RustColor");
+    internal static readonly string Profile = Path.Combine(Folder, "profile.txt");
+    internal static readonly string Backup = Path.Combine(Folder, "gamma-backup.bin");
+    // The folder is made before any class reads Profile, because the others keep their files
+    // beside it.
+    static Program(){Directory.CreateDirectory(Folder);}
+    [STAThread]
+    static void Main()
+    {
+        Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+        // A cursor left applied by a run that died is put back before the window opens.
+        try{CursorSettings.Recover();}catch(Exception ex){MessageBox.Show(ex.Message,"RustColor");}
+        Application.Run(new MainForm());
+    }
+}
+
 internal sealed class CursorSettings : IDisposable
 {
     internal int Style;
