@@ -13,7 +13,7 @@ typedef intptr_t HANDLE;
 static uint16_t ramp[768];
 static int ramp_ready;
 static float color_effect[25];
-static int mag_ready;
+static int mag_ready; /* MagInitialize calls not yet undone */
 
 static void ensure_ramp(void) {
     if (ramp_ready) return;
@@ -39,8 +39,8 @@ BOOL SetDeviceGammaRamp(HANDLE dc, const uint16_t *in) {
 }
 
 /* ---- saturation (Magnification API) ---- */
-BOOL MagInitialize(void) { mag_ready = 1; return 1; }
-BOOL MagUninitialize(void) { BOOL was = mag_ready; mag_ready = 0; return was; }
+BOOL MagInitialize(void) { mag_ready++; return 1; }
+BOOL MagUninitialize(void) { if (!mag_ready) return 0; mag_ready--; return 1; }
 
 BOOL MagSetFullscreenColorEffect(const float *matrix) {
     if (!mag_ready || !matrix) return 0;
