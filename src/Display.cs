@@ -21,8 +21,16 @@ namespace RustColor
         {
             // A screen that will not report its ramp is taken to have the identity ramp.
             Original = new ushort[768];
+            if (!OnScreen(GetDeviceGammaRamp, Original)) for (int i = 0; i < 768; i++) Original[i] = (ushort)(i % 256 * 257);
+        }
+
+        /// <summary>
+        /// Runs a gamma call on the screen's device context; false when there is none or the call fails.
+        /// </summary>
+        private static bool OnScreen(Func<IntPtr, ushort[], bool> call, ushort[] ramp)
+        {
             IntPtr dc = GetDC(IntPtr.Zero);
-            try { if (dc == IntPtr.Zero || !GetDeviceGammaRamp(dc, Original)) for (int i = 0; i < 768; i++) Original[i] = (ushort)(i % 256 * 257); }
+            try { return dc != IntPtr.Zero && call(dc, ramp); }
             finally { if (dc != IntPtr.Zero) ReleaseDC(IntPtr.Zero, dc); }
         }
 
@@ -53,9 +61,7 @@ namespace RustColor
 
         private static void Set(ushort[] ramp)
         {
-            IntPtr dc = GetDC(IntPtr.Zero);
-            try { if (dc == IntPtr.Zero || !SetDeviceGammaRamp(dc, ramp)) throw new Exception("Windows отклонил гамма-кривую. Уменьшите значения или проверьте драйвер видеокарты."); }
-            finally { if (dc != IntPtr.Zero) ReleaseDC(IntPtr.Zero, dc); }
+            if (!OnScreen(SetDeviceGammaRamp, ramp)) throw new Exception("Windows отклонил гамма-кривую. Уменьшите значения или проверьте драйвер видеокарты.");
         }
 
         /// <summary>
