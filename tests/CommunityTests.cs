@@ -41,7 +41,6 @@ namespace RustColor.Tests
             d.Show(); Application.DoEvents(); return d;
         }
         static void Click(Form d, string text) { Button(d, text).PerformClick(); Pump(() => !Get<bool>(d, "busy")); }
-        static string StatusOf(Form d) { return Get<Label>(d, "status").Text; }
         static void Auth(CommunityDialog d, string name, string password, string button)
         {
             Get<TextBox>(d, "user").Text = name; Get<TextBox>(d, "password").Text = password; Click(d, button);

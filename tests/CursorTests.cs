@@ -16,7 +16,6 @@ namespace RustColor.Tests
             finally { studio.Close(); studio.Dispose(); }
         }
         static IntPtr PadCursor(CursorStudio studio) { return Get<IntPtr>(Get<CursorPad>(studio, "pad"), "handle"); }
-        static string StatusOf(Form f) { return Get<Label>(f, "status").Text; }
         static CursorData Square(int size, Color color)
         {
             using (var b = new Bitmap(size, size)) { using (var g = Graphics.FromImage(b)) g.Clear(color); return CursorData.FromBitmap(b, 1, 2); }

@@ -29,6 +29,8 @@ namespace RustColor.Tests
         internal static void Set(object o, string name, object value) { o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value); }
         internal static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args); }
 
+        internal static string StatusOf(Control f) { return Get<Label>(f, "status").Text; }
+
         internal static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; } }
         internal static SoftButton Button(Control root, string text) { return All(root).OfType<SoftButton>().First(b => b.Text == text); }
 

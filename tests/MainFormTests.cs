@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -13,11 +12,7 @@ namespace RustColor.Tests
         static readonly ushort[] Identity = Enumerable.Range(0, 768).Select(i => (ushort)(i % 256 * 257)).ToArray();
         static SoftSlider[] Bars(MainForm f) { return Get<SoftSlider[]>(f, "bars"); }
         static Label Status(MainForm f) { return Get<Label>(f, "status"); }
-        static void Hotkey(MainForm f, int id)
-        {
-            object[] args = { Message.Create(f.Handle, 0x0312, (IntPtr)id, IntPtr.Zero) };
-            typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, args);
-        }
+        static void Hotkey(MainForm f, int id) { Call(f, "WndProc", Message.Create(f.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)); }
 
         [Fact]
         public void StartSetsBackTheBackupAndBuildsTheFullLayout()
