@@ -1,6 +1,6 @@
 // Stand-in for the community server that the Community and Cursor Library dialogs talk to: not the
 // real service, a small replacement that keeps users, tokens, configs and cursors in memory.
-// Start: mono CommunityServer.exe [port]   (listens on 127.0.0.1, port 8765 when none is given)
+// Start: mono CommunityServer.exe [port]   (answers at 127.0.0.1 and localhost, port 8765 when none is given)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,8 +24,8 @@ static class Server {
 
  static void Main(string[] args) {
   int port = args.Length > 0 ? int.Parse(args[0]) : 8765;
-  var listener = new HttpListener(); listener.Prefixes.Add("http://127.0.0.1:" + port + "/"); listener.Start();
-  Console.WriteLine("Community server stand-in on http://127.0.0.1:" + port);
+  var listener = new HttpListener(); listener.Prefixes.Add("http://127.0.0.1:" + port + "/"); listener.Prefixes.Add("http://localhost:" + port + "/"); listener.Start();
+  Console.WriteLine("Community server stand-in on http://127.0.0.1:" + port + " and http://localhost:" + port);
   while (true) {
    HttpListenerContext c = listener.GetContext(); int status = 200; object answer;
    try { answer = Handle(c.Request); } catch (Failure f) { status = f.Status; answer = new { error = f.Message }; } catch (Exception e) { status = 400; answer = new { error = "Некорректный запрос: " + e.Message }; }
