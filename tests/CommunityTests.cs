@@ -51,17 +51,6 @@ namespace RustColor.Tests
         }
         static void Search(Form d, string q, string button = "Поиск / обновить") { Get<TextBox>(d, "search").Text = q; Click(d, button); }
         static void Confirm(Action trigger) { Modal(trigger, box => All(box).OfType<Button>().First(b => b.Text == "Yes").PerformClick()); }
-        /// <summary>
-        /// Types a path into Mono's file dialog and presses its Open or Save button.
-        /// </summary>
-        static void ChooseFile(Action trigger, string path)
-        {
-            Modal(trigger, dialog =>
-            {
-                All(dialog).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).ElementAt(1).Text = path;
-                All(dialog).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
-            });
-        }
 
         [Fact]
         public void ConnectChecksTheAddressAndSwitchesServer()
@@ -179,7 +168,7 @@ namespace RustColor.Tests
                 });
                 Assert.Equal(new[] { 120, 105, 95, 5, 100, 100, 100, 110 }, Get<SoftSlider[]>(f, "bars").Select(b => b.Value));
                 Assert.False(Get<bool>(f, "live"));
-                Assert.Equal("Конфиг загружен — проверьте параметры и нажмите «Применить».", Get<Label>(f, "status").Text);
+                Assert.Equal("Конфиг загружен — проверьте параметры и нажмите «Применить».", StatusOf(f));
             });
         }
 

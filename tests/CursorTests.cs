@@ -20,14 +20,7 @@ namespace RustColor.Tests
         {
             using (var b = new Bitmap(size, size)) { using (var g = Graphics.FromImage(b)) g.Clear(color); return CursorData.FromBitmap(b, 1, 2); }
         }
-        /// <summary>
-        /// The import handler of the studio without its file dialog.
-        /// </summary>
-        static void Import(CursorStudio studio, CursorSettings settings, string path)
-        {
-            try { settings.Import(path); Call(studio, "Sync"); Call(studio, "Preview"); }
-            catch (Exception ex) { Get<Label>(studio, "status").Text = ex.Message; }
-        }
+        static void Import(CursorStudio studio, string path) { ChooseFile(() => Button(studio, "Загрузить PNG / CUR / ANI").PerformClick(), path); }
 
         [Fact]
         public void DrawnStylesGiveThePadANewCursorOnEachChange()
@@ -57,26 +50,26 @@ namespace RustColor.Tests
             {
                 string big = Path.Combine(Folder, "big.png"), fake = Path.Combine(Folder, "fake.png"), wide = Path.Combine(Folder, "wide.png"), good = Path.Combine(Folder, "good.png");
                 File.WriteAllBytes(big, new byte[2097153]);
-                Import(studio, settings, big); Assert.Equal("Файл не больше 2 МБ.", StatusOf(studio));
+                Import(studio, big); Assert.Equal("Файл не больше 2 МБ.", StatusOf(studio));
                 File.WriteAllBytes(fake, new byte[100]);
-                Import(studio, settings, fake); Assert.Equal("Некорректный PNG.", StatusOf(studio));
+                Import(studio, fake); Assert.Equal("Некорректный PNG.", StatusOf(studio));
                 using (var b = new Bitmap(600, 20)) b.Save(wide, System.Drawing.Imaging.ImageFormat.Png);
-                Import(studio, settings, wide); Assert.Equal("PNG максимум 512 × 512.", StatusOf(studio));
+                Import(studio, wide); Assert.Equal("PNG максимум 512 × 512.", StatusOf(studio));
                 using (var b = new Bitmap(40, 40)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.Red); b.Save(good, System.Drawing.Imaging.ImageFormat.Png); }
-                Import(studio, settings, good);
+                Import(studio, good);
                 Assert.Equal("Свой PNG / из сообщества", Get<ComboBox>(studio, "type").Text);
 
                 string cur = Path.Combine(Folder, "mine.cur"), bad = Path.Combine(Folder, "bad.cur"), ani = Path.Combine(Folder, "mine.ani");
                 File.WriteAllBytes(bad, new byte[64]);
-                Import(studio, settings, bad); Assert.StartsWith("Windows не смог загрузить курсор", StatusOf(studio));
+                Import(studio, bad); Assert.StartsWith("Windows не смог загрузить курсор", StatusOf(studio));
                 File.WriteAllBytes(cur, Square(32, Color.Blue).CurBytes());
-                Import(studio, settings, cur);
+                Import(studio, cur);
                 Assert.Equal(Path.Combine(Folder, "cursor-native.cur"), settings.NativePath);
                 Assert.Equal("Файл CUR / ANI", Get<ComboBox>(studio, "type").Text);
                 Assert.False(Get<NumericUpDown>(studio, "size").Enabled);
                 Assert.False(Get<NumericUpDown>(studio, "hx").Enabled);
                 File.WriteAllBytes(ani, new byte[] { 82, 73, 70, 70, 4, 0, 0, 0, 65, 67, 79, 78 });
-                Import(studio, settings, ani);
+                Import(studio, ani);
                 Assert.True(File.Exists(Path.Combine(Folder, "cursor-native.ani")));
                 Assert.StartsWith("CUR / ANI:", StatusOf(studio));
             });

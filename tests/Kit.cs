@@ -63,6 +63,18 @@ namespace RustColor.Tests
         }
 
         /// <summary>
+        /// Types a path into Mono's file dialog and presses its Open or Save button.
+        /// </summary>
+        internal static void ChooseFile(Action trigger, string path)
+        {
+            Modal(trigger, dialog =>
+            {
+                All(dialog).OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).ElementAt(1).Text = path;
+                All(dialog).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+            });
+        }
+
+        /// <summary>
         /// Shows a MainForm, runs body, then closes it the way the user would.
         /// </summary>
         internal static void WithMain(Action<MainForm> body)
@@ -72,6 +84,7 @@ namespace RustColor.Tests
             finally { if (!form.IsDisposed) form.Close(); form.Dispose(); Application.DoEvents(); }
         }
 
+        internal static readonly ushort[] Identity = Enumerable.Range(0, 768).Select(i => (ushort)(i % 256 * 257)).ToArray();
         internal static ushort[] ScreenRamp() { using (var d = new Display()) return d.Original; }
     }
 
