@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace RustColor.Tests
@@ -15,7 +14,7 @@ namespace RustColor.Tests
         {
             for (int c = 0; c < 3; c++) foreach (double x in new[] { 0, .2, .5, 1 }) Assert.Equal(x, T(x, c), 9);
             using (var d = new Display())
-                Assert.Equal(Enumerable.Range(0, 768).Select(i => (ushort)(i % 256 * 257)), d.Curve(100, 100, 100, 0, 100, 100, 100));
+                Assert.Equal(Identity, d.Curve(100, 100, 100, 0, 100, 100, 100));
         }
 
         [Fact]

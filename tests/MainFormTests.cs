@@ -9,9 +9,7 @@ namespace RustColor.Tests
 {
     public class MainFormTests : Kit
     {
-        static readonly ushort[] Identity = Enumerable.Range(0, 768).Select(i => (ushort)(i % 256 * 257)).ToArray();
         static SoftSlider[] Bars(MainForm f) { return Get<SoftSlider[]>(f, "bars"); }
-        static Label Status(MainForm f) { return Get<Label>(f, "status"); }
         static void Hotkey(MainForm f, int id) { Call(f, "WndProc", Message.Create(f.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)); }
 
         [Fact]
@@ -46,7 +44,7 @@ namespace RustColor.Tests
                 Assert.Equal("1.20", Get<Label[]>(f, "vals")[0].Text);
                 Assert.NotEqual(before, preview.Current);
                 Assert.NotSame(picture, Get<Bitmap>(compare, "adjusted"));
-                Assert.Equal("Настройки изменены — нажмите «Применить».", Status(f).Text);
+                Assert.Equal("Настройки изменены — нажмите «Применить».", StatusOf(f));
                 Button(f, "▶  Применить").PerformClick();
                 Assert.Equal(preview.Current, ScreenRamp());
                 Assert.True(File.Exists(Program.Backup));
@@ -70,7 +68,7 @@ namespace RustColor.Tests
                 File.Delete(Program.Backup); Directory.CreateDirectory(Program.Backup);
                 Bars(f)[2].Value = 112;
                 Pump(() => !Get<bool>(f, "live"));
-                Assert.Equal(Get<Palette>(f, "p").Error, Status(f).ForeColor);
+                Assert.Equal(Get<Palette>(f, "p").Error, Get<Label>(f, "status").ForeColor);
                 Assert.Equal(Identity, ScreenRamp());
                 Directory.Delete(Program.Backup);
             });
@@ -99,7 +97,7 @@ namespace RustColor.Tests
             WithMain(f =>
             {
                 Button(f, "Загрузить профиль").PerformClick();
-                Assert.Equal("Сначала сохраните профиль.", Status(f).Text);
+                Assert.Equal("Сначала сохраните профиль.", StatusOf(f));
                 Bars(f)[0].Value = 110;
                 Button(f, "Сохранить профиль").PerformClick();
                 Assert.Equal("110,100,100,0,100,100,100,100", File.ReadAllText(Program.Profile));
@@ -108,8 +106,8 @@ namespace RustColor.Tests
                 Assert.Equal(new[] { 120, 105, 95, 5, 100, 100, 100, 100 }, Bars(f).Select(b => b.Value));
                 File.WriteAllText(Program.Profile, "1,2,3");
                 Button(f, "Загрузить профиль").PerformClick();
-                Assert.Equal("Некорректный профиль.", Status(f).Text);
-                Assert.Equal(Get<Palette>(f, "p").Error, Status(f).ForeColor);
+                Assert.Equal("Некорректный профиль.", StatusOf(f));
+                Assert.Equal(Get<Palette>(f, "p").Error, Get<Label>(f, "status").ForeColor);
             });
         }
 
@@ -182,7 +180,7 @@ namespace RustColor.Tests
                 Pump(() => Get<bool>(f, "hotkeys"));
                 // Two spinning globes outpace DoEvents under Mono, so the first one is paused.
                 Button(f, "Пауза 3D").PerformClick();
-                WithMain(g => Pump(() => Status(g).Text == "Одна из горячих клавиш занята; используйте кнопки."));
+                WithMain(g => Pump(() => StatusOf(g) == "Одна из горячих клавиш занята; используйте кнопки."));
                 Bars(f)[0].Value = 130;
                 Hotkey(f, 101);
                 Assert.Equal(Get<CurvePreview>(f, "preview").Current, ScreenRamp());
