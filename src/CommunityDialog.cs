@@ -128,7 +128,7 @@ internal sealed class CommunityDialog : Form {
     // An HTTP error response that carries a body is read for its "error" field; an error with no
     // response is rethrown to the outer catch.
     try{using(WebResponse wr=r.GetResponse())using(StreamReader sr=new StreamReader(wr.GetResponseStream()))result=ser.Deserialize<ApiResult>(sr.ReadToEnd());}
-    catch(WebException ex){if(ex.Response==null)throw;using(WebResponse wr=ex.Response)using(StreamReader sr=new StreamReader(wr.GetResponseStream())){ApiResult er=ser.Deserialize<ApiResult>(sr.ReadToEnd());error=er.error??ex.Message;}}
+    catch(WebException ex){if(ex.Response==null)throw;using(WebResponse wr=ex.Response)using(StreamReader sr=new StreamReader(wr.GetResponseStream())){ApiResult er=ser.Deserialize<ApiResult>(sr.ReadToEnd());error=er!=null&&er.error!=null?er.error:ex.Message;}}
    }catch(Exception e){error=e.Message;}
    // The callback is skipped when the form is already closed, and a handle destroyed during
    // BeginInvoke is caught and ignored, so no UI update is attempted on a disposed form.

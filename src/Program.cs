@@ -185,9 +185,9 @@ internal sealed class CursorSettings : IDisposable
         try{File.WriteAllText(Marker,"active");}
         catch{DestroyCursor(c);throw;}
         // Only the arrow cursor (OCR_NORMAL) is replaced. On success SetSystemCursor takes over
-        // the handle, so it is not destroyed here; on failure the marker file is already written,
-        // so Restore can still reset the scheme.
-        if(!SetSystemCursor(c,32512))throw new Exception("Windows отклонил замену курсора. Код: "+Marshal.GetLastWin32Error());
+        // the handle, so it is not destroyed here; on failure it is destroyed after the error code
+        // is read, and the marker file is already written, so Restore can still reset the scheme.
+        if(!SetSystemCursor(c,32512)){int error=Marshal.GetLastWin32Error();DestroyCursor(c);throw new Exception("Windows отклонил замену курсора. Код: "+error);}
         Active=true; Save();
     }
     internal void Restore(){Recover();Active=false;}

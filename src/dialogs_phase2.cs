@@ -36,7 +36,7 @@ namespace RustColor {
     // An HTTP error that has a body is read as a CursorResponse, and its error text is shown in
     // place of the exception message. A failure with no response at all is rethrown to the outer
     // catch.
-    try{using(WebResponse x=q.GetResponse())using(StreamReader sr=new StreamReader(x.GetResponseStream()))result=json.Deserialize<CursorResponse>(sr.ReadToEnd());}catch(WebException ex){if(ex.Response==null)throw;using(var resp=ex.Response)using(StreamReader sr=new StreamReader(resp.GetResponseStream())){CursorResponse er=json.Deserialize<CursorResponse>(sr.ReadToEnd());error=er.error??ex.Message;}}
+    try{using(WebResponse x=q.GetResponse())using(StreamReader sr=new StreamReader(x.GetResponseStream()))result=json.Deserialize<CursorResponse>(sr.ReadToEnd());}catch(WebException ex){if(ex.Response==null)throw;using(var resp=ex.Response)using(StreamReader sr=new StreamReader(resp.GetResponseStream())){CursorResponse er=json.Deserialize<CursorResponse>(sr.ReadToEnd());error=er!=null&&er.error!=null?er.error:ex.Message;}}
    }catch(Exception ex){error=ex.Message;}
    // The handle can be destroyed between the check and BeginInvoke, which then throws
    // InvalidOperationException. That exception is swallowed so a worker finishing after the dialog
