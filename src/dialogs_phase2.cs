@@ -90,10 +90,10 @@ namespace RustColor {
    // start, so any stride padding is never written.
    try{int row=adjusted.Width*4;byte[] pixels=new byte[row];
     for(int y=0;y<adjusted.Height;y++){IntPtr where=IntPtr.Add(d.Scan0,y*d.Stride);Marshal.Copy(where,pixels,0,row);
-     // Format32bppArgb is stored as B,G,R,A in memory, so pixels[i+2] holds red. That is why the
-     // .2126 weight goes on bb. A sat of 1 (value 100) keeps the toned colour and 0 gives grey.
-     // Alpha is left untouched.
-     for(int i=0;i<row;i+=4){double rr=tone[2][pixels[i]]/255d,gg=tone[1][pixels[i+1]]/255d,bb=tone[0][pixels[i+2]]/255d;double lum=.2126d*bb+.7152d*gg+.0722d*rr;pixels[i]=Byte(lum+(rr-lum)*sat);pixels[i+1]=Byte(lum+(gg-lum)*sat);pixels[i+2]=Byte(lum+(bb-lum)*sat);}
+     // Format32bppArgb is stored as B,G,R,A in memory, so pixels[i] holds blue and pixels[i+2]
+     // red. A sat of 1 (value 100) keeps the toned colour and 0 gives grey. Alpha is left
+     // untouched.
+     for(int i=0;i<row;i+=4){double bb=tone[2][pixels[i]]/255d,gg=tone[1][pixels[i+1]]/255d,rr=tone[0][pixels[i+2]]/255d;double lum=.2126d*rr+.7152d*gg+.0722d*bb;pixels[i]=Byte(lum+(bb-lum)*sat);pixels[i+1]=Byte(lum+(gg-lum)*sat);pixels[i+2]=Byte(lum+(rr-lum)*sat);}
      Marshal.Copy(pixels,0,where,row);}
    }finally{adjusted.UnlockBits(d);}Invalidate();
   }
