@@ -263,8 +263,8 @@ namespace RustColor {
             var wide = CardAt(24, 158, 576, 674);
             LabelAt(wide, "Цветокоррекция · RGB", 20, 13, 300, 28, 20, p.Text, true);
             activeLabel = LabelAt(wide, "", 20, 41, 300, 20, 13, p.Muted, false);
-            var sampleGame = ButtonAt(wide, "Графика Rust / FPS", 372, 15, 184, 34, false);
-            sampleGame.Click += delegate { ShowGameSettings(); };
+            var gameSettings = ButtonAt(wide, "Графика Rust / FPS", 372, 15, 184, 34, false);
+            gameSettings.Click += delegate { ShowGameSettings(); };
             SetupComparison(wide, 20, 68, 536, 177);
             preview = new CurvePreview(p) { Location = new Point(20, 307), Size = new Size(374, 60), Original = display.Original, Before = before };
             wide.Controls.Add(preview);

@@ -117,7 +117,7 @@ namespace RustColor
             using (GraphicsPath clip = PaintKit.Round(panel, 20))
             {
                 g.SetClip(clip);
-                using (LinearGradientBrush gdi = new LinearGradientBrush(panel, p.Card, Palette.Blend(p.Bg, p.Accent, 0.055), 25)) g.FillRectangle(gdi, panel);
+                using (LinearGradientBrush gradient = new LinearGradientBrush(panel, p.Card, Palette.Blend(p.Bg, p.Accent, 0.055), 25)) g.FillRectangle(gradient, panel);
                 using (Pen fine = new Pen(Color.FromArgb(22, p.Muted)))
                 {
                     for (int x = -Height; x < Width + Height; x += 40) g.DrawLine(fine, x, 0, x + 110, Height);
