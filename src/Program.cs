@@ -50,8 +50,7 @@ internal sealed class CursorSettings : IDisposable
         try
         {
             var json = new JavaScriptSerializer();
-            var d = json.Deserialize<CursorData>(File.ReadAllText(SaveFile));
-            UseData(d);
+            UseData(json.Deserialize<CursorData>(File.ReadAllText(SaveFile)));
             var ui=json.Deserialize<CursorEditorState>(File.ReadAllText(Path.Combine(Folder, "cursor-editor.json")));
             // Loaded values are clamped to the editor's ranges, style 0–4 and thickness 1–6, so
             // bad JSON cannot push Sync past the control limits.
@@ -154,8 +153,7 @@ internal sealed class CursorSettings : IDisposable
         }
         if(ext!=".cur" && ext!=".ani")throw new Exception("Поддерживаются PNG, CUR и ANI.");
         // Loads once only to check that Windows accepts the file, then frees the handle at once.
-        IntPtr f=LoadOwned(path);
-        DestroyCursor(f);
+        DestroyCursor(LoadOwned(path));
         string copy=Path.Combine(Folder,"cursor-native"+ext);
         // Copying a file onto itself would fail, so the copy is skipped when the user picks the
         // stored copy again.
